@@ -41,4 +41,4 @@ app.MapPost("/api/Authorization/Check", (HttpRequest request, CheckRequest check
 
 app.Run();
 
-record CheckRequest(string UserId, string TenantId, string[] Permissions);
+sealed record CheckRequest(string UserId, string TenantId, string[] Permissions);
